@@ -22,7 +22,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// path is too long, they go under the part path built from the primary key and object id.
         /// Reads, moves and deletes check both layouts.
         /// </summary>
-        public const string BaseFolderName = @"\gmds_dbext\";
+        public static readonly string BaseFolderName = Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar;
         private long pkMediaObject = 0;
         public long PkMediaObject
         {

@@ -50,7 +50,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         public const int DeleteManyBatchNum = 400;   
         public const int InvalidChangeIndex = -1; 
         public const int ChangeManyBatchNum = 600;  
-        internal readonly long[] NoChangeIndexes = new long[0]; 
+        internal static readonly long[] NoChangeIndexes = new long[0]; 
 
         public GMDSFunctionalImpl(string databasePath, ISimpleIpc messenger)
         {
@@ -73,7 +73,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
                 BinaryDataHandler.CreateDbExtensionPath(databaseFolder);
 
-                binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + "\\gmds_dbext\\";
+                binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar;
 
                 // The version handler, transaction number manager and cleaner are each given the
                 // adapter, so it is created first. The manager is then handed back to the adapter.
@@ -740,7 +740,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 ObjectMetadata originalMetadata = GetOneMetadataBasic(connection, mediaObjectId, fileModificationDate, new IPropertyKey[] {propertyKey});
                 ObjectMetadata newMetadata = new ObjectMetadata();
 
-                string path = Path.Combine(Path.Combine(databaseFolder + "\\gmds_dbext\\", GetFolderPathFromObjectId(mediaObjectId)),
+                string path = Path.Combine(Path.Combine(databaseFolder + Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar, GetFolderPathFromObjectId(mediaObjectId)),
                                            GetNameFromObjectIdAndKey(mediaObjectId, propertyKey, string.Empty));
                 byte[] bytesPath = null;
                 long pkObject = 0;
@@ -1862,7 +1862,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             BinaryDataHandler.CreateDbExtensionPath(databaseFolder);
 
-            binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + "\\gmds_dbext\\"; 
+            binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar; 
 
             extractorVersionHandler = new ExtractorVersionHandler(extractorVersionStream,
                                                                   dataStorageAdapter, databaseFolder);

@@ -782,7 +782,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             if (sqliteEx != null)
             {
-                switch (sqliteEx.ErrorCode)
+                switch (sqliteEx.ResultCode)
                 {
                     case SQLiteErrorCode.Full:
                         errorCode = DBErrorCode.DiskFull;

@@ -43,8 +43,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         public bool IsDatabaseChanged { get; set; }
         
         /// <summary>
-        /// This maps only to the CommitResult bit. Dispose chooses between commit and rollback by
-        /// the CommitTransation bit, not by this.
+        /// This maps to the CommitResult bit, by which Dispose chooses between commit and rollback.
         /// </summary>
         public bool NeededToCommit
         {
@@ -94,13 +93,13 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
                 this.messenger = messenger;
                 this.Connection = connection;
-                // With TrackChanges set, the connection must be a SQLiteConnection or this cast
+                // With AddListener set, the connection must be a SQLiteConnection or this cast
                 // throws.
-                if ((actionTypes & BeginActionTypes.TrackChanges) != 0)
+                if ((actionTypes & BeginActionTypes.AddListener) != 0)
                 {
                     ((SQLiteConnection)this.Connection).Update += SQLiteUpdateEventHandler;
                 }
-                if ((actionTypes & BeginActionTypes.CreateTransaction) != 0)
+                if ((actionTypes & BeginActionTypes.StartTransaction) != 0)
                 {
                     this.Transaction = this.Connection.BeginTransaction();
                 }
@@ -157,7 +156,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 bool transactionSucceeded = true;
                 if (null != this.Transaction)
                 {
-                    if ((actionTypes & BeginActionTypes.CommitTransation) != 0)
+                    if ((actionTypes & BeginActionTypes.CommitResult) != 0)
                     {
                         this.Transaction.Commit();
                     }
@@ -171,13 +170,13 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     this.Transaction = null;
                 }
 
-                if ((actionTypes & BeginActionTypes.TrackChanges) != 0)
+                if ((actionTypes & BeginActionTypes.AddListener) != 0)
                 {
                     ((SQLiteConnection)this.Connection).Update -= SQLiteUpdateEventHandler;
                 }
                 // Other processes hear only about changes that were committed or made without a
-                // transaction, and only when a messenger is given and BroadCastDBUpdateMsg is set.
-                if (true == this.IsDatabaseChanged && null != messenger && transactionSucceeded && (actionTypes & BeginActionTypes.BroadCastDBUpdateMsg) != 0)
+                // transaction, and only when a messenger is given and BroadcastChanges is set.
+                if (true == this.IsDatabaseChanged && null != messenger && transactionSucceeded && (actionTypes & BeginActionTypes.BroadcastChanges) != 0)
                 {
                     messenger.Broadcast(SimpleIpcMessage.DBUpdate);
                 }
