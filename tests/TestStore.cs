@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.Data.SQLite;
 using System.IO;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
@@ -104,6 +105,19 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         public IObjectMetadata Read(MediaObjectId id, params IPropertyKey[] keys)
         {
             return Store.GetMetadataForOfflineFile(id, keys);
+        }
+
+        public static object QueryDatabase(string dbPath, string sql)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + dbPath))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    return command.ExecuteScalar();
+                }
+            }
         }
 
         public string[] SideFiles()
