@@ -109,7 +109,6 @@ namespace Ellemex.Framework.SmmContracts
         bool GetHasPropertyBeenTriedToExtract(IPropertyKey key);
         void SetHasPropertyBeenTriedToExtract(IPropertyKey key);
         void ClearHasPropertyBeenTriedToExtract();
-        PropertySource GetPropertySourceType(IPropertyKey key);
         void SetPropertySourceType(IPropertyKey key, PropertySource sourceType);
     }
 
@@ -120,7 +119,6 @@ namespace Ellemex.Framework.SmmContracts
         IPropertyContainer GetStreamMetadata(int streamNumber);
         void AppendStream(IPropertyContainer container);
         void InsertStream(IPropertyContainer streamContainer, int index);
-        void RemoveStream(int index);
         bool HasStreamMetadata();
         IMediaObjectDatabaseInfo DatabaseInfo { get; }
         IMediaObjectExtractionInfo ExtractionInfo { get; }

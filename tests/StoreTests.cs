@@ -114,6 +114,55 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         }
 
         [Fact]
+        public void LongIdsKeepSideFilesInThePrimaryKeyLayout()
+        {
+            using (var t = new TestStore())
+            {
+                var id = new MediaObjectId(new string('n', 200) + ".jpg");
+                var metadata = t.NewMetadata(TestStore.Time1);
+                metadata.GeneralMetadata.SetBytes(Key("Big"), TestStore.Bytes(3000, 1));
+                var stream = TestStore.NewStream(0);
+                stream.SetBytes(Key("Big"), TestStore.Bytes(2000, 2));
+                metadata.AppendStream(stream);
+
+                t.Store.Store(id, metadata);
+
+                var read = t.Read(id, Key("Big"));
+                Assert.Equal(TestStore.Bytes(3000, 1), read.GeneralMetadata.GetBytes(Key("Big")));
+                Assert.Equal(TestStore.Bytes(2000, 2), read.GetStreamMetadata(0).GetBytes(Key("Big")));
+                Assert.All(t.SideFiles(), f => Assert.StartsWith(Path.Combine(t.ExtensionFolder, "Z"), f));
+                Assert.Equal(2, t.SideFiles().Length);
+                t.Store.Delete(id);
+                Assert.Empty(t.SideFiles());
+            }
+        }
+
+        [Fact]
+        public void StoringWithAnotherTimeDropsUnsourcedSideFilesAndStampsTheRest()
+        {
+            using (var t = new TestStore())
+            {
+                var id = new MediaObjectId("photo1.jpg");
+                var first = t.NewMetadata(TestStore.Time1);
+                foreach (var key in new[] { Key("Extracted"), Key("Unsourced"), TestStore.Thumbnail })
+                {
+                    first.GeneralMetadata.SetBytes(key, TestStore.Bytes(2000, 1));
+                }
+                first.ExtractionInfo.SetPropertySourceType(Key("Extracted"), PropertySource.Extraction);
+                first.ExtractionInfo.SetPropertySourceType(TestStore.Thumbnail, PropertySource.Extraction);
+                t.Store.Store(id, first);
+                Assert.Equal(3, t.SideFiles().Length);
+
+                t.Store.Store(id, t.NewMetadata(TestStore.Time2));
+
+                var files = t.SideFiles().ToDictionary(Path.GetFileName, File.GetLastWriteTimeUtc);
+                Assert.Equal(2, files.Count);
+                Assert.Equal(TestStore.Time2, files["photo1.jpgExtracted"]);
+                Assert.NotEqual(TestStore.Time2, files["photo1.jpg.thumbnail"]);
+            }
+        }
+
+        [Fact]
         public void StoringAgainWithSameTimeMergesAndUnchangedRowKeepsIndex()
         {
             using (var t = new TestStore())

@@ -1,0 +1,52 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using Ellemex.Framework.SmmContracts;
+using Xunit;
+
+namespace Ellemex.Framework.GlobalMetadataStore.Tests
+{
+    public class ErrorTests
+    {
+        [Fact]
+        public void MissingArgumentsAreRejected()
+        {
+            using (var t = new TestStore())
+            {
+                var id = new MediaObjectId("a.jpg");
+                Assert.Throws<ArgumentException>(() => t.Store.Store(null, t.NewMetadata(TestStore.Time1)));
+                Assert.Throws<ArgumentException>(() => t.Store.Store(id, null));
+                Assert.Throws<ArgumentException>(() => t.Store.GetMetadata(null, TestStore.Time1, null));
+                Assert.Throws<ArgumentException>(() => t.Store.StoreRange(new System.Collections.Generic.Dictionary<MediaObjectId, IObjectMetadata>()));
+                Assert.Throws<ArgumentException>(() => t.Store.ApplyChange(id, null));
+                Assert.Throws<ArgumentNullException>(() => t.Store.GetStorageFile(id, null));
+            }
+        }
+
+        [Fact]
+        public void UnreadableDatabaseCannotBeOpened()
+        {
+            using (var t = new TestStore())
+            {
+                t.Close();
+                File.WriteAllText(t.DbPath, new string('x', 4096));
+
+                var error = Assert.Throws<GlobalMetadataStoreDatabaseException>(() => new GlobalMetadataStoreCore(t.DbPath, null));
+                Assert.Equal(DBErrorCode.CannotCreateGmds, error.DBErrorCode);
+            }
+        }
+
+        [Theory]
+        [InlineData(SQLiteErrorCode.Full, DBErrorCode.DiskFull)]
+        [InlineData(SQLiteErrorCode.Busy, DBErrorCode.Busy)]
+        [InlineData(SQLiteErrorCode.IoErr, DBErrorCode.Busy)]
+        [InlineData(SQLiteErrorCode.Ok, DBErrorCode.Unknown)]
+        [InlineData(SQLiteErrorCode.Corrupt, DBErrorCode.FatalError)]
+        public void DatabaseErrorsMapToTheirCode(SQLiteErrorCode sqliteCode, DBErrorCode expected)
+        {
+            var error = Assert.Throws<GlobalMetadataStoreDatabaseException>(() => SQLiteAdapter.HandleDatabaseException("test", new SQLiteException(sqliteCode, "failed")));
+            Assert.Equal(expected, error.DBErrorCode);
+            Assert.IsType<SQLiteException>(error.InnerException);
+        }
+    }
+}
