@@ -226,7 +226,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 {
                     var resultMetadata = GetOneMetadataBasic(connection, queryInfo.ObjectId, queryInfo.FileChangeDate, keys);
 
-                    if (resultMetadata != null
+                    if (resultMetadata != null && queryInfo.FileChangeDate != DateTime.MinValue
                         && !MetadataComparer.AreEqual(resultMetadata.ExtractionInfo.FileModificationTime, queryInfo.FileChangeDate)
                         && !resultMetadata.DatabaseInfo.IsDeleted)
                     {

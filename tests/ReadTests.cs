@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
@@ -77,17 +78,20 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         {
             using (var t = new TestStore())
             {
-                var ids = new[] { "a.jpg", "b.jpg", "c.jpg" }.Select(s => new MediaObjectId(s)).ToArray();
+                var ids = new[] { "a.jpg", "b.jpg", "c.jpg", "d.jpg" }.Select(s => new MediaObjectId(s)).ToArray();
                 foreach (var id in ids)
                 {
                     StoreExtracted(t, id);
                 }
-                var queries = new[] { new MetadataQuery(ids[0], TestStore.Time1), new MetadataQuery(ids[1], TestStore.Time2), new MetadataQuery(ids[2], TestStore.Time2) };
+                var queries = new[] { new MetadataQuery(ids[0], TestStore.Time1), new MetadataQuery(ids[1], TestStore.Time2), new MetadataQuery(ids[2], TestStore.Time2), new MetadataQuery(ids[3], DateTime.MinValue) };
 
                 var result = t.Store.GetMetadataForRange(queries, Keys);
 
-                Assert.Equal(3, result.Count);
+                Assert.Equal(4, result.Count);
                 Assert.Equal(4, result[ids[0]].GeneralMetadata.GetInt32(TestStore.Rating));
+                Assert.Equal(4, result[ids[3]].GeneralMetadata.GetInt32(TestStore.Rating));
+                Assert.True(t.Read(ids[3], Keys).ExtractionInfo.IsPoisoned);
+                Assert.Equal(TestStore.Time1, t.Read(ids[3]).ExtractionInfo.FileModificationTime);
                 Assert.False(result[ids[1]].GeneralMetadata.HasProperty(TestStore.Rating));
                 Assert.Equal(TestStore.Time1, t.Read(ids[0]).ExtractionInfo.FileModificationTime);
                 Assert.Equal(TestStore.Time2, t.Read(ids[1]).ExtractionInfo.FileModificationTime);
