@@ -1007,12 +1007,12 @@ namespace Ellemex.Framework.GlobalMetadataStore
                         // Stored values are filtered by the extractor version that wrote the row.
                         // A missing version counts as 0.
                         this.extractorVersionHandler.FilterMetadataWhenRead(resultMetadata, dbMetadata.ExtractorVersion.HasValue ? (int)dbMetadata.ExtractorVersion.Value : 0);
-                        resultMetadata.PKMediaObject = dbMetadata.PKMediaObject.Value;
                     }
                     else
                     {
                         resultMetadata = new ObjectMetadata();
                     }
+                    resultMetadata.PKMediaObject = dbMetadata.PKMediaObject.Value;
 
                     if (dbMetadata.Size != null)
                     {

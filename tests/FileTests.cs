@@ -6,12 +6,17 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
 {
     public class FileTests
     {
-        [Fact]
-        public void HostWrittenPropertyFileIsRecordedAndFound()
+        /// <summary>
+        /// A long id takes the primary-key layout, for which GetStorageFile creates a bare row.
+        /// </summary>
+        [Theory]
+        [InlineData(6)]
+        [InlineData(200)]
+        public void HostWrittenPropertyFileIsRecordedAndFound(int nameLength)
         {
             using (var t = new TestStore())
             {
-                var id = new MediaObjectId("photo1.jpg");
+                var id = new MediaObjectId(new string('n', nameLength) + ".jpg");
                 var path = t.Store.GetStorageFile(id, TestStore.Thumbnail).FindUri().LocalPath;
                 Assert.StartsWith(t.ExtensionFolder + Path.DirectorySeparatorChar, path);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
