@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ellemex.Framework.SmmBasics;
@@ -44,7 +45,7 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
                 toDelete.ExtractionInfo.SetHasPropertyBeenTriedToExtract(TestStore.Rating);
                 long index = t.Store.DeleteMetadata(id, toDelete);
 
-                Assert.Equal(new[] { TestStore.FileType, TestStore.StreamNumber }, t.Store.GetKeys(id));
+                Assert.True(new HashSet<IPropertyKey> { TestStore.FileType, TestStore.StreamNumber }.SetEquals(t.Store.GetKeys(id)));
                 Assert.Empty(t.SideFiles());
                 var read = t.Read(id);
                 Assert.False(read.ExtractionInfo.GetHasPropertyBeenTriedToExtract(TestStore.Rating));

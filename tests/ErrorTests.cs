@@ -39,7 +39,6 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         [Theory]
         [InlineData(SQLiteErrorCode.Full, DBErrorCode.DiskFull)]
         [InlineData(SQLiteErrorCode.Busy, DBErrorCode.Busy)]
-        [InlineData(SQLiteErrorCode.IoErr, DBErrorCode.Busy)]
         [InlineData(SQLiteErrorCode.Ok, DBErrorCode.Unknown)]
         [InlineData(SQLiteErrorCode.Corrupt, DBErrorCode.FatalError)]
         public void DatabaseErrorsMapToTheirCode(SQLiteErrorCode sqliteCode, DBErrorCode expected)

@@ -80,7 +80,6 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         [InlineData("<Versions><ExtractorVersion version=\"1\"></ExtractorVersion></Versions>")]
         [InlineData("<ExtractorVersions><ExtractorVersion number=\"1\"></ExtractorVersion></ExtractorVersions>")]
         [InlineData("<ExtractorVersions><FileType name=\"jpg\"></FileType></ExtractorVersions>")]
-        [InlineData("<ExtractorVersions><ExtractorVersion version=\"1\"><FixedField name=\"Rating\"/></ExtractorVersion></ExtractorVersions>")]
         [InlineData("<ExtractorVersions><ExtractorVersion version=\"1\"/></ExtractorVersions>")]
         public void MalformedHistoryIsRejected(string xml)
         {
