@@ -255,7 +255,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             catch (DbException dbEx)
             {
-                TraceDatabaseException("StoreMetadata", dbEx);
+                HandleDatabaseException("StoreMetadata Failed", dbEx);
             }
 
             return connector.ObjectId;
@@ -285,7 +285,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             catch (DbException dbEx)
             {
-                TraceDatabaseException("StoreConfiguration", dbEx);
+                HandleDatabaseException("StoreConfiguration Failed", dbEx);
             }
         }
 
@@ -324,7 +324,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             catch (DbException dbEx)
             {
-                TraceDatabaseException("StoreExtractorVersionHistory Failed", dbEx);
+                HandleDatabaseException("StoreExtractorVersionHistory Failed", dbEx);
             }
         }
 
@@ -628,9 +628,9 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     exists = (cmd.ExecuteScalar() != null);
                 }
             }
-            catch (DbException)
+            catch (DbException dbEx)
             {
-                exists = false;
+                HandleDatabaseException("IsConfigurationExisting Failed", dbEx);
             }
 
             return exists;

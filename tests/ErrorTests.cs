@@ -1,6 +1,7 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Text;
 using Ellemex.Framework.SmmContracts;
 using Xunit;
 
@@ -33,6 +34,28 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
 
                 var error = Assert.Throws<GlobalMetadataStoreDatabaseException>(() => new GlobalMetadataStoreCore(t.DbPath, null));
                 Assert.Equal(DBErrorCode.CannotCreateGmds, error.DBErrorCode);
+            }
+        }
+
+        [Fact]
+        public void FailedWritesSurfaceAsDatabaseErrors()
+        {
+            using (var t = new TestStore())
+            {
+                var id = new MediaObjectId("a.jpg");
+                t.Store.Store(id, t.NewMetadata(TestStore.Time1));
+                foreach (var table in new[] { "MediaObject", "Configuration", "ExtractorVersionHistory" })
+                {
+                    TestStore.QueryDatabase(t.DbPath, "CREATE TRIGGER Refuse" + table + " BEFORE UPDATE ON " + table + " BEGIN SELECT RAISE(ABORT, 'disk full'); END");
+                }
+                var metadata = t.NewMetadata(TestStore.Time1);
+                metadata.GeneralMetadata.SetInt32(TestStore.Rating, 1);
+
+                Assert.Throws<GlobalMetadataStoreDatabaseException>(() => t.Store.Store(id, metadata));
+                Assert.Throws<GlobalMetadataStoreDatabaseException>(() => t.Store.SetConfiguration(GMDSFunctionalImpl.KeyDbId, Guid.NewGuid().ToString()));
+                t.Close();
+                var history = new MemoryStream(Encoding.UTF8.GetBytes("<ExtractorVersions><ExtractorVersion version=\"2\"></ExtractorVersion></ExtractorVersions>"));
+                Assert.Throws<GlobalMetadataStoreDatabaseException>(() => new GlobalMetadataStoreCore(t.DbPath, null, history));
             }
         }
 
