@@ -1825,8 +1825,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// <summary>
         /// Blocks until this thread owns the named mutex. Every call must be paired with
         /// ReleaseGlobalAccessor on the same thread, since ReleaseMutex throws on a thread that
-        /// does not own the mutex. On an abandoned mutex the handle is replaced by a fresh one
-        /// opened on the same name, and the wait is repeated.
+        /// does not own the mutex. An abandoned mutex is owned by this thread once the wait throws.
         /// </summary>
         public static void UseGlobalAccessor()
         {
@@ -1836,9 +1835,6 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             catch (AbandonedMutexException) // Mutex abondend exception may be thrown if another process exit without releasing the mutex.            
             {
-                globalAccessorLock.Dispose();
-                globalAccessorLock = new Mutex(false, globalLockId);
-                globalAccessorLock.WaitOne();
             }
         }
 

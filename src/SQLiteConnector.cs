@@ -84,9 +84,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 }
                 catch (AbandonedMutexException)
                 {
-                    accessorLock.Close();
-                    accessorLock = new Mutex(false, databaseLockId);
-                    accessorLock.WaitOne();
+                    // The wait still acquired the mutex that another thread left behind.
                 }
                 this.ObjectId = 0;
                 this.actionTypes = actionTypes;

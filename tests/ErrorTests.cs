@@ -2,6 +2,8 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Ellemex.Framework.SmmContracts;
 using Xunit;
 
@@ -56,6 +58,28 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
                 t.Close();
                 var history = new MemoryStream(Encoding.UTF8.GetBytes("<ExtractorVersions><ExtractorVersion version=\"2\"></ExtractorVersion></ExtractorVersions>"));
                 Assert.Throws<GlobalMetadataStoreDatabaseException>(() => new GlobalMetadataStoreCore(t.DbPath, null, history));
+            }
+        }
+
+        /// <summary>
+        /// A thread that ends while holding a lock abandons it; opening the store takes it over and
+        /// must give it up again for callers on other threads.
+        /// </summary>
+        [Theory]
+        [InlineData("AF96BA46-477B-459F-BAD6-13722E9AA2A5")]
+        [InlineData("0B794B25-8F78-45CB-ADA1-E3A668C97693")]
+        public void AbandonedLockIsTakenOverAndReleased(string lockName)
+        {
+            using (var t = new TestStore())
+            {
+                t.Close();
+                var holder = new Thread(() => new Mutex(false, lockName).WaitOne());
+                holder.Start();
+                holder.Join();
+
+                t.Open();
+
+                Assert.True(Task.Run(() => new GlobalMetadataStoreCore(t.DbPath, null).Dispose()).Wait(5000));
             }
         }
 
