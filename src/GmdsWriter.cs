@@ -151,11 +151,10 @@ namespace Ellemex.Framework.GlobalMetadataStore
                                 for (int i = 0; i < o.Metadata.StreamCount; ++i)
                                 {
                                     IPropertyContainer newStreamMetadata = o.Metadata.GetStreamMetadata(i);
-                                    // A new stream with no original stream number is never added
-                                    // in this loop. The loop that follows keeps only old streams,
-                                    // so such a stream is dropped when the item is merged.
-                                    if (newStreamMetadata.HasProperty(originalStreamNumberKey)
-                                        && GMDSFunctionalImpl.GetStreamMetadataFromOriginalNumber(newStreamMetadata.GetInt32(originalStreamNumberKey), m) == null)
+                                    // A new stream with no original stream number matches no old
+                                    // stream, so it is added as it is.
+                                    if (!newStreamMetadata.HasProperty(originalStreamNumberKey)
+                                        || GMDSFunctionalImpl.GetStreamMetadataFromOriginalNumber(newStreamMetadata.GetInt32(originalStreamNumberKey), m) == null)
                                     {
                                         newStreams.Add(newStreamMetadata);
                                     }
@@ -165,10 +164,8 @@ namespace Ellemex.Framework.GlobalMetadataStore
                                 for (int i = 0; i < m.StreamCount; ++i)
                                 {
                                     IPropertyContainer oldStreamMetadata = m.GetStreamMetadata(i);
-                                    // When the new metadata has no streams, every old stream is
-                                    // kept as it is, including streams without an original stream
-                                    // number. Otherwise old streams without that number are
-                                    // dropped.
+                                    // Old streams without an original stream number match no new
+                                    // stream, so they are kept as they are.
                                     if (o.Metadata.StreamCount == 0)
                                     {
                                         // If new metadata has no streams then keep all previously added stream infos
@@ -187,6 +184,10 @@ namespace Ellemex.Framework.GlobalMetadataStore
                                         {
                                             newStreams.Add(oldStreamMetadata);
                                         }
+                                    }
+                                    else
+                                    {
+                                        newStreams.Add(oldStreamMetadata);
                                     }
                                 }
 
@@ -219,9 +220,21 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
                     if (merged)
                     {
-                        // Only the merged metadata is written here. If StoreRange throws, the Done
-                        // flags already set stay set, but data is not cleared.
-                        changeIndexes.AddRange(this.globalMetadataStore.StoreRange(mergedData));
+                        // Only the merged metadata is written here. If StoreRange throws, the
+                        // entries holding the merged metadata are staged again for the next flush;
+                        // the entries merged into them stay Done.
+                        try
+                        {
+                            changeIndexes.AddRange(this.globalMetadataStore.StoreRange(mergedData));
+                        }
+                        catch
+                        {
+                            foreach (var o in data.Where(x => mergedData[x.MediaObjectId] == x.Metadata))
+                            {
+                                o.Done = false;
+                            }
+                            throw;
+                        }
                     }
                 }
                 while (data.Any(x => !x.Done));

@@ -1,4 +1,5 @@
 using System.Linq;
+using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
 using Xunit;
 
@@ -46,6 +47,8 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
                 stream.SetInt64(TestStore.FileSize, 9);
                 second.AppendStream(stream);
                 second.AppendStream(TestStore.NewStream(1));
+                second.AppendStream(new PropertyContainer());
+                second.GetStreamMetadata(2).SetInt64(TestStore.FileSize, 7);
                 writer.Store(a, second);
                 Assert.Null(t.Read(a));
                 Assert.Empty(writer.GetChangeIndexes());
@@ -55,14 +58,39 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
                 var read = t.Read(a, TestStore.FileType, TestStore.Rating, TestStore.StreamNumber, TestStore.FileSize);
                 Assert.Equal("jpg", read.GeneralMetadata.GetString(TestStore.FileType));
                 Assert.Equal(5, read.GeneralMetadata.GetInt32(TestStore.Rating));
-                Assert.Equal(2, read.StreamCount);
-                Assert.Equal(9, Enumerable.Range(0, 2).Select(read.GetStreamMetadata).Single(c => c.GetInt32(TestStore.StreamNumber) == 0).GetInt64(TestStore.FileSize));
+                var streams = Enumerable.Range(0, read.StreamCount).Select(read.GetStreamMetadata).ToList();
+                Assert.Equal(3, streams.Count);
+                Assert.Equal(9, streams.Single(c => c.HasProperty(TestStore.StreamNumber) && c.GetInt32(TestStore.StreamNumber) == 0).GetInt64(TestStore.FileSize));
+                Assert.Equal(7, streams.Single(c => !c.HasProperty(TestStore.StreamNumber)).GetInt64(TestStore.FileSize));
                 Assert.NotNull(t.Read(b));
                 Assert.Equal(new[] { t.Store.LastChangeIndex }, writer.GetChangeIndexes());
 
                 writer.ClearChangeIndexes();
                 writer.ForceUpdate();
                 Assert.Empty(writer.GetChangeIndexes());
+            }
+        }
+
+        [Fact]
+        public void WriterKeepsStagedEntriesWhenAFlushFails()
+        {
+            using (var t = new TestStore())
+            {
+                var writer = t.Store.GetGmdsWriter(10);
+                var a = new MediaObjectId("a.jpg");
+                writer.Store(a, t.NewMetadata(TestStore.Time1));
+                var second = t.Store.CreateEmptyObjectMetadata();
+                second.GeneralMetadata.SetInt32(TestStore.Rating, 5);
+                writer.Store(a, second);
+                TestStore.QueryDatabase(t.DbPath, "CREATE TRIGGER Refuse BEFORE INSERT ON MediaObject BEGIN SELECT RAISE(ABORT, 'disk full'); END");
+                Assert.Throws<GlobalMetadataStoreDatabaseException>(() => writer.ForceUpdate());
+                TestStore.QueryDatabase(t.DbPath, "DROP TRIGGER Refuse");
+
+                writer.ForceUpdate();
+
+                var read = t.Read(a, TestStore.FileType, TestStore.Rating);
+                Assert.Equal("jpg", read.GeneralMetadata.GetString(TestStore.FileType));
+                Assert.Equal(5, read.GeneralMetadata.GetInt32(TestStore.Rating));
             }
         }
     }
