@@ -68,9 +68,8 @@ namespace Ellemex.Framework.GlobalMetadataStore
         }
 
         /// <summary>
-        /// Returns at once when nothing is queued. An IOException on one file is only traced, and
-        /// the remaining files are still written. The queue is not cleared, so a second call writes
-        /// every file again.
+        /// Returns at once when nothing is queued. An IOException on one file fails the store.
+        /// The queue is not cleared, so a second call writes every file again.
         /// </summary>
         public void WriteAllBinaryDataIntoDbExtension()
         {
@@ -94,7 +93,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 }
                 catch (IOException ioe)
                 {
-                    Trace.TraceInformation("Cannot write binary file at present:" + ioe.Message);
+                    throw new GlobalMetadataStoreException("Cannot write binary file at present", ioe);
                 }
             }
         }
@@ -129,7 +128,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
 
             // Short enough, so the file is written now and the full path is stored as UTF-8. A
-            // failed write is only traced.
+            // failed write fails the store.
             Directory.CreateDirectory(physicalFolder);
             try
             {
@@ -140,7 +139,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             catch (IOException ioe)
             {
-                Trace.TraceInformation("Cannot write binary file at present:" + ioe.Message);
+                throw new GlobalMetadataStoreException("Cannot write binary file at present", ioe);
             }
             return Encoding.UTF8.GetBytes(binaryFileFullName);
         }
@@ -340,23 +339,23 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     File.Move(file, copiedFile);
                 }
             }
-            else
+
+            // Files too long for that layout are in the old part-path layout, which names them
+            // from the primary key. Each moves to the part path of the new id, keeping the rest
+            // of its name.
+            var oldPartStringFile = Path.Combine(dbExtentPath, GMDSFunctionalImpl.GetPartPathFromPkandIdObject(pkMediaObject, mediaObjectId));
+            var oldPartDirectory = Path.GetDirectoryName(oldPartStringFile);
+            var oldPartName1 = Path.GetFileName(oldPartStringFile);
+            var newPartStringFile1 = Path.Combine(dbExtentPath, GMDSFunctionalImpl.GetPartPathFromPkandIdObject(pkMediaObject, newId));
+            if (Directory.Exists(oldPartDirectory))
             {
-                // Otherwise the files are looked for in the old part-path layout and moved with
-                // their names unchanged.
-                var oldPartStringFile = Path.Combine(dbExtentPath, GMDSFunctionalImpl.GetPartPathFromPkandIdObject(pkMediaObject, mediaObjectId));
-                var oldPartDirectory = Path.GetDirectoryName(oldPartStringFile);
-                var oldPartName1 = Path.GetFileName(oldPartStringFile);
-                if (Directory.Exists(oldPartDirectory))
+                Directory.CreateDirectory(Path.GetDirectoryName(newPartStringFile1));
+                foreach (var file in Directory.GetFiles(oldPartDirectory, oldPartName1 + "*"))
                 {
-                    Directory.CreateDirectory(newFolder);
-                    foreach (var file in Directory.GetFiles(oldPartDirectory, oldPartName1 + "*"))
-                    {
-                        var rest = Path.GetFileName(file);
-                        var from = Path.Combine(newFolder, rest);
-                        File.Delete(from);
-                        File.Move(file, from);
-                    }
+                    var rest = Path.GetFileName(file).Substring(oldPartName1.Length);
+                    var from = newPartStringFile1 + rest;
+                    File.Delete(from);
+                    File.Move(file, from);
                 }
             }
         }

@@ -41,6 +41,32 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
             }
         }
 
+        /// <summary>
+        /// A key too long for the object-id layout keeps its side file in the primary-key layout,
+        /// beside the object's other side files.
+        /// </summary>
+        [Fact]
+        public void ApplyChangeMovesSideFilesOfBothLayouts()
+        {
+            using (var t = new TestStore())
+            {
+                var longKey = PropertyKeyFactory.CreateFromCustomKey(new string('k', 200));
+                var oldId = new MediaObjectId("a.jpg");
+                var metadata = t.NewMetadata(TestStore.Time1);
+                metadata.GeneralMetadata.SetBytes(Picture, TestStore.Bytes(1500, 1));
+                metadata.GeneralMetadata.SetBytes(longKey, TestStore.Bytes(1500, 2));
+                t.Store.Store(oldId, metadata);
+                var newId = new MediaObjectId("b.jpg");
+
+                t.Store.ApplyChange(oldId, newId);
+
+                Assert.Equal(TestStore.Bytes(1500, 2), t.Read(newId, longKey).GeneralMetadata.GetBytes(longKey));
+                string newFolder = GMDSFunctionalImpl.GetFolderPathFromObjectId(newId).TrimEnd(Path.DirectorySeparatorChar);
+                Assert.All(t.SideFiles(), f => Assert.EndsWith(newFolder, Path.GetDirectoryName(f)));
+                Assert.Equal(2, t.SideFiles().Length);
+            }
+        }
+
         [Fact]
         public void ApplyChangeKeepsPathDependentPropertiesUnderTheSameBaseName()
         {

@@ -114,6 +114,25 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         }
 
         [Fact]
+        public void SideFileThatCannotBeWrittenFailsTheStore()
+        {
+            using (var t = new TestStore())
+            {
+                var id = new MediaObjectId("photo1.jpg");
+                var path = t.Store.GetStorageFile(id, Key("Big")).FindUri().LocalPath;
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                var metadata = t.NewMetadata(TestStore.Time1);
+                metadata.GeneralMetadata.SetBytes(Key("Big"), TestStore.Bytes(3000, 1));
+
+                using (new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    Assert.Throws<GlobalMetadataStoreException>(() => t.Store.Store(id, metadata));
+                }
+                Assert.Null(t.Read(id));
+            }
+        }
+
+        [Fact]
         public void LongIdsKeepSideFilesInThePrimaryKeyLayout()
         {
             using (var t = new TestStore())
