@@ -56,6 +56,8 @@ namespace Ellemex.Framework.GlobalMetadataStore
         {
             try
             {
+                // A bare file name or other relative path is taken from the current folder.
+                databasePath = Path.GetFullPath(databasePath);
                 databaseFolder = Path.GetDirectoryName(databasePath);
                 if (!Directory.Exists(databaseFolder))
                 {
@@ -567,8 +569,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// <summary>
         /// A transaction number is taken even when the row is missing or nothing is removed. The
         /// row is rewritten, with that index and the optional time, only when a property or a
-        /// tried-to-extract mark was removed. keys must not be null. Extracted fields are read only
-        /// when tried-to-extract keys are given.
+        /// tried-to-extract mark was removed. keys must not be null.
         /// </summary>
         public long DeleteMetadataSpecificEntries(MediaObjectId id, IEnumerable<IPropertyKey> keys, IEnumerable<IPropertyKey> keysToDeleteFromPropertiesHaveBeenTriedToExtract, System.DateTime? lastChangedTime = null)
         {
@@ -584,7 +585,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     {
                         BinaryDataHandler binaryHandler = new BinaryDataHandler(databaseFolder, id, readMd.PKMediaObject.Value);
                         ObjectMetadata resultMetadata = MetadataConverter.DeserializeMetadata(new MemoryStream(readMd.Metadata), null, binaryHandler);
-                        if (readMd.ExtractedFields != null && keysToDeleteFromPropertiesHaveBeenTriedToExtract != null)
+                        if (readMd.ExtractedFields != null)
                         {
                             resultMetadata.ExtractedFields = MetadataConverter.DeserializePropertyKeyList(new MemoryStream(readMd.ExtractedFields));
                         }
@@ -1012,7 +1013,6 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     {
                         resultMetadata = new ObjectMetadata();
                     }
-                    resultMetadata.PKMediaObject = dbMetadata.PKMediaObject.Value;
 
                     if (dbMetadata.Size != null)
                     {
@@ -1050,6 +1050,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 {
                     resultMetadata = new ObjectMetadata();
                 }
+                resultMetadata.PKMediaObject = dbMetadata.PKMediaObject.Value;
                 resultMetadata.IsDeleted = dbMetadata.IsDeleted.Value;
             }
             return resultMetadata;
@@ -1793,9 +1794,10 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
         /// <summary>
         /// Builds "\&lt;db folder&gt;\gmds_dbext\&lt;h1&gt;\&lt;h2&gt;\&lt;id&gt;&lt;key&gt;"
-        /// relative to the volume, with ':' in the id replaced. If that is longer than
-        /// MaxPathLengthForFastHandling, the part after the base folder is rebuilt in the
-        /// primary-key layout. Separators become '/' before the path is wrapped.
+        /// relative to the volume, with ':' in the id replaced. If that, with the volume, is longer
+        /// than MaxPathLengthForFastHandling, the part after the base folder is rebuilt in the
+        /// primary-key layout, as the store and SetFileChanged decide. Separators become '/'
+        /// before the path is wrapped.
         /// </summary>
         public IMediaPath GetStorageFileMediaPath(MediaObjectId moid, IPropertyKey propertyKey)
         {
@@ -1803,7 +1805,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             AppendFolderPathFromObjectId(pathOnVol, moid);
             AppendNameFromObjectIdAndKey(pathOnVol, moid, propertyKey, string.Empty);
 
-            if (IsPathSurpassMaxLength(pathOnVol.ToString()))
+            if (IsPathSurpassMaxLength(databaseRootWithoutSeparator + pathOnVol.ToString()))
             {
                 pathOnVol.Remove(binaryHandlerBaseFolder.Length, pathOnVol.Length - binaryHandlerBaseFolder.Length);
                 // GetPkObject opens its own connection and may create an empty row to obtain the

@@ -55,6 +55,27 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
             }
         }
 
+        /// <summary>
+        /// Metadata of another implementation brings no tried-to-extract marks to remove.
+        /// </summary>
+        [Fact]
+        public void DeleteMetadataWithoutTriedMarksKeepsTheStoredOnes()
+        {
+            using (var t = new TestStore())
+            {
+                var id = new MediaObjectId("a.jpg");
+                var metadata = t.NewMetadata(TestStore.Time1);
+                metadata.GeneralMetadata.SetInt32(TestStore.Rating, 2);
+                metadata.ExtractionInfo.SetHasPropertyBeenTriedToExtract(TestStore.Rating);
+                t.Store.Store(id, metadata);
+
+                ((GlobalMetadataStoreCore)t.Store).GMDSFunctionalImpl.DeleteMetadataSpecificEntries(id, new[] { TestStore.Rating }, null);
+
+                Assert.Equal(new[] { TestStore.FileType }, t.Store.GetKeys(id));
+                Assert.True(t.Read(id).ExtractionInfo.GetHasPropertyBeenTriedToExtract(TestStore.Rating));
+            }
+        }
+
         [Fact]
         public void DeleteAndDeleteRangeMarkEntriesDeletedAndRemoveSideFiles()
         {

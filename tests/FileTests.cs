@@ -7,16 +7,23 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
     public class FileTests
     {
         /// <summary>
-        /// A long id takes the primary-key layout, for which GetStorageFile creates a bare row.
+        /// A long id takes the primary-key layout, for which GetStorageFile creates a bare row or
+        /// takes the key of a deleted one.
         /// </summary>
         [Theory]
-        [InlineData(6)]
-        [InlineData(200)]
-        public void HostWrittenPropertyFileIsRecordedAndFound(int nameLength)
+        [InlineData(6, false)]
+        [InlineData(200, false)]
+        [InlineData(200, true)]
+        public void HostWrittenPropertyFileIsRecordedAndFound(int nameLength, bool deletedBefore)
         {
             using (var t = new TestStore())
             {
                 var id = new MediaObjectId(new string('n', nameLength) + ".jpg");
+                if (deletedBefore)
+                {
+                    t.Store.Store(id, t.NewMetadata(TestStore.Time1));
+                    t.Store.Delete(id);
+                }
                 var path = t.Store.GetStorageFile(id, TestStore.Thumbnail).FindUri().LocalPath;
                 Assert.StartsWith(t.ExtensionFolder + Path.DirectorySeparatorChar, path);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
