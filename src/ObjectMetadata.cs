@@ -410,18 +410,21 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 throw new NotImplementedException("AddHasPropertyBeenTriedToExtract not implemented for IMediaObjectExtractionInfo other than ObjectMetadata");
             }
 
-            // Both locks are held so that neither set changes while the keys are copied. The
-            // ExtractedFields flag is set even when other has no keys.
+            // The other set is copied under its own lock and then added under this one, so no
+            // thread holds both locks at once. The ExtractedFields flag is set even when other has
+            // no keys.
+            IPropertyKey[] otherKeys;
             lock (otherObjMetadata.lockSetData)
             {
-                lock (this.lockSetData)
+                otherKeys = otherObjMetadata.ExtractedFields.ToArray();
+            }
+            lock (this.lockSetData)
+            {
+                foreach (IPropertyKey key in otherKeys)
                 {
-                    foreach (IPropertyKey key in otherObjMetadata.ExtractedFields)
-                    {
-                        this.extractedFields.Add(key);
-                    }
-                    this.ChangedEntyries |= ChangedEntries.ExtractedFields;
+                    this.extractedFields.Add(key);
                 }
+                this.ChangedEntyries |= ChangedEntries.ExtractedFields;
             }
         }
 
@@ -443,6 +446,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 if (this.extractedFields.Contains(key))
                 {
                     this.extractedFields.Remove(key);
+                    this.ChangedEntyries |= ChangedEntries.ExtractedFields;
                     oneErased = true;
                 }
             }
@@ -650,7 +654,9 @@ namespace Ellemex.Framework.GlobalMetadataStore
             {
                 if (sourceTypes.Any())
                 {
-                    foreach (KeyValuePair<IPropertyKey, PropertySource> entry in sourceTypes.Except(secondItem.sourceTypes).ToArray())
+                    // Keys this object already has keep their source, as its properties win in
+                    // the merge above.
+                    foreach (KeyValuePair<IPropertyKey, PropertySource> entry in secondItem.sourceTypes.Where(pair => !sourceTypes.ContainsKey(pair.Key)).ToArray())
                     {
                         sourceTypes[entry.Key] = entry.Value;
                     }

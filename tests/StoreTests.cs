@@ -249,6 +249,21 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
         }
 
         [Fact]
+        public void CombineAddsTheSourceTypesOfKeysItLacks()
+        {
+            var first = new ObjectMetadata();
+            first.SetPropertySourceType(TestStore.Rating, PropertySource.UserSetProperty);
+            var second = new ObjectMetadata();
+            second.SetPropertySourceType(TestStore.Rating, PropertySource.Extraction);
+            second.SetPropertySourceType(TestStore.FileType, PropertySource.Extraction);
+
+            first.Combine(second);
+
+            Assert.Equal(PropertySource.UserSetProperty, first.GetPropertySourceType(TestStore.Rating));
+            Assert.Equal(PropertySource.Extraction, first.GetPropertySourceType(TestStore.FileType));
+        }
+
+        [Fact]
         public void StoringRequestMergesWhateverTheTimeAndTakesItsSize()
         {
             using (var t = new TestStore())
