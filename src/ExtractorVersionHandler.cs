@@ -96,8 +96,9 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     monitorTimer = null;
                 }
                 // The timer is stopped first. Waiting for the lock lets a running monitor tick
-                // finish before the adapter is cleared; the monitor returns early once it is null.
-                if (thisLock.WaitOne(200))
+                // finish before the adapter is cleared and the lock is disposed; the monitor
+                // returns early once the adapter is null.
+                if (thisLock.WaitOne())
                 {
                     adapter = null;
                     thisLock.ReleaseMutex();
@@ -317,7 +318,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             while (reader.Read())
             {
-                if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == versionName))
+                if ((reader.NodeType == XmlNodeType.Element) && AreNameEqual(reader.Name, versionName))
                 {
                     // currentVersion becomes the highest version attribute in the file, while
                     // fixedContent collects the fields of all versions per file type.
@@ -334,13 +335,19 @@ namespace Ellemex.Framework.GlobalMetadataStore
         {
             do
             {
-            } while (reader.Read() && (reader.Name != headerName));
+            } while (reader.Read() && !AreNameEqual(reader.Name, headerName));
             return !reader.EOF;
         }
 
         private int ReadVersionInfo(XmlTextReader reader)
         {
+            // An empty ExtractorVersion element has no end tag and no fields.
+            bool isEmptyVersion = reader.IsEmptyElement;
             int version = ReadVersion(reader);
+            if (isEmptyVersion)
+            {
+                return version;
+            }
 
             string fileType = null;
             while (reader.Read())
@@ -349,11 +356,11 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 {
                     case XmlNodeType.Element:
                         bool isEmptyElement = reader.IsEmptyElement;
-                        if (reader.Name == versionName)
+                        if (AreNameEqual(reader.Name, versionName))
                         {
                             return version;
                         }
-                        if (reader.Name == fileTypeName)
+                        if (AreNameEqual(reader.Name, fileTypeName))
                         {
                             fileType = ReadAttribute(reader);
                             // Fields listed for one file type under several versions are merged
@@ -367,7 +374,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                                 fileType = null;
                             }
                         }
-                        else if (reader.Name == fixedFieldName)
+                        else if (AreNameEqual(reader.Name, fixedFieldName))
                         {
                             string fixedName = ReadAttribute(reader);
                             // Legacy ids are tried first; any other name becomes a custom key.
@@ -381,11 +388,11 @@ namespace Ellemex.Framework.GlobalMetadataStore
                         }
                         break;
                     case XmlNodeType.EndElement:
-                        if (reader.Name == versionName)
+                        if (AreNameEqual(reader.Name, versionName))
                         {
                             return version;
                         }
-                        if (reader.Name == fileTypeName)
+                        if (AreNameEqual(reader.Name, fileTypeName))
                         {
                             fileType = null;
                         }

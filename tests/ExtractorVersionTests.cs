@@ -76,11 +76,19 @@ namespace Ellemex.Framework.GlobalMetadataStore.Tests
             }
         }
 
+        [Fact]
+        public void EmptyVersionElementsAreRead()
+        {
+            var handler = new ExtractorVersionHandler(Xml("<ExtractorVersions><ExtractorVersion version=\"1\"/><ExtractorVersion version=\"2\"><FileType name=\"jpg\"><FixedField name=\"Rating\"/></FileType></ExtractorVersion><ExtractorVersion version=\"3\"/></ExtractorVersions>"));
+
+            Assert.Equal(3, handler.CurrentVersion);
+            Assert.Equal(new[] { TestStore.Rating }, handler.FixedContent["jpg"]);
+        }
+
         [Theory]
         [InlineData("<Versions><ExtractorVersion version=\"1\"></ExtractorVersion></Versions>")]
         [InlineData("<ExtractorVersions><ExtractorVersion number=\"1\"></ExtractorVersion></ExtractorVersions>")]
         [InlineData("<ExtractorVersions><FileType name=\"jpg\"></FileType></ExtractorVersions>")]
-        [InlineData("<ExtractorVersions><ExtractorVersion version=\"1\"/></ExtractorVersions>")]
         public void MalformedHistoryIsRejected(string xml)
         {
             Assert.Throws<GlobalMetadataStoreException>(() => new ExtractorVersionHandler(Xml(xml)));
