@@ -307,7 +307,7 @@ namespace Ellemex.Framework.GlobalMetadataStore {
                 // every entry is skipped, StoreRange gets an empty dictionary and throws
                 // ArgumentException. The change indexes it returns are dropped because this COM
                 // signature is void.
-                if (dictEntry.Key is IMediaObjectId && dictEntry.Value is IObjectMetadata)
+                if (dictEntry.Key is MediaObjectId && dictEntry.Value is IObjectMetadata)
                     set.Add(dictEntry.Key as MediaObjectId, dictEntry.Value as IObjectMetadata);
             }
             ((IGlobalMetadataStore) this).StoreRange(set);

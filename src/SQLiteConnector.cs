@@ -163,15 +163,8 @@ namespace Ellemex.Framework.GlobalMetadataStore
                         this.Transaction.Rollback();
                         transactionSucceeded = false;
                     }
-
-                    this.Transaction.Dispose();
-                    this.Transaction = null;
                 }
 
-                if ((actionTypes & BeginActionTypes.AddListener) != 0)
-                {
-                    ((SQLiteConnection)this.Connection).Update -= SQLiteUpdateEventHandler;
-                }
                 // Other processes hear only about changes that were committed or made without a
                 // transaction, and only when a messenger is given and BroadcastChanges is set.
                 if (true == this.IsDatabaseChanged && null != messenger && transactionSucceeded && (actionTypes & BeginActionTypes.BroadcastChanges) != 0)
@@ -186,8 +179,18 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             finally
             {
-                // This runs even when Commit or Broadcast throws, so a failed dispose still gives
-                // up the database lock.
+                // This runs even when Commit, Rollback or Broadcast throws, so a failed dispose
+                // still ends the transaction, detaches the handler and gives up the database lock.
+                if (null != this.Transaction)
+                {
+                    this.Transaction.Dispose();
+                    this.Transaction = null;
+                }
+
+                if ((actionTypes & BeginActionTypes.AddListener) != 0)
+                {
+                    ((SQLiteConnection)this.Connection).Update -= SQLiteUpdateEventHandler;
+                }
                 accessorLock.ReleaseMutex();
             }
         }
