@@ -813,24 +813,6 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             throw new GlobalMetadataStoreDatabaseException(errorCode, msg, ex);
         }
-        /// <summary>
-        /// Used to trace a database exception.
-        /// </summary>
-        /// <param name="func">The db operation invoked this method</param>
-        /// <param name="ex">The database exception indicating the operation failure</param>
-        public static void TraceDatabaseException(string func, DbException ex)
-        {
-            var sqliteEx = ex as SQLiteException;
-
-            int theErrorCode = ex.ErrorCode;
-            if(sqliteEx != null)
-            {
-                theErrorCode = (int)sqliteEx.ErrorCode;
-            }
-            Trace.TraceWarning(string.Format(CultureInfo.InvariantCulture, "Database operation({0}) failed, message={1}, error code={2}",
-                func, ex.Message, theErrorCode));
-        }
-
         private static void UpgradeExtractorVersion(DbCommand cmd, int newVersion)
         {
             try
