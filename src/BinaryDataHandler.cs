@@ -344,17 +344,17 @@ namespace Ellemex.Framework.GlobalMetadataStore
             // of its name.
             var oldPartStringFile = Path.Combine(dbExtentPath, GMDSFunctionalImpl.GetPartPathFromPkandIdObject(pkMediaObject, mediaObjectId));
             var oldPartDirectory = Path.GetDirectoryName(oldPartStringFile);
-            var oldPartName1 = Path.GetFileName(oldPartStringFile);
-            var newPartStringFile1 = Path.Combine(dbExtentPath, GMDSFunctionalImpl.GetPartPathFromPkandIdObject(pkMediaObject, newId));
+            var oldPartFileName = Path.GetFileName(oldPartStringFile);
+            var newPartStringFile = Path.Combine(dbExtentPath, GMDSFunctionalImpl.GetPartPathFromPkandIdObject(pkMediaObject, newId));
             if (Directory.Exists(oldPartDirectory))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(newPartStringFile1));
-                foreach (var file in Directory.GetFiles(oldPartDirectory, oldPartName1 + "*"))
+                Directory.CreateDirectory(Path.GetDirectoryName(newPartStringFile));
+                foreach (var file in Directory.GetFiles(oldPartDirectory, oldPartFileName + "*"))
                 {
-                    var rest = Path.GetFileName(file).Substring(oldPartName1.Length);
-                    var from = newPartStringFile1 + rest;
-                    File.Delete(from);
-                    File.Move(file, from);
+                    var rest = Path.GetFileName(file).Substring(oldPartFileName.Length);
+                    var movedFile = newPartStringFile + rest;
+                    File.Delete(movedFile);
+                    File.Move(file, movedFile);
                 }
             }
         }

@@ -20,12 +20,12 @@ namespace Ellemex.Framework.GlobalMetadataStore
                                            // Waits in 300 ms steps so that Dispose is noticed
                                            // quickly. The default 120000 ms is 400 steps; a
                                            // waitTime of zero or less skips the wait.
-                                           const int sleepMilisecond = 300;
+                                           const int sleepMillisecond = 300;
                                            var remainWaitTime = waitTime;
                                            while (remainWaitTime > 0)
                                            {
-                                               Thread.Sleep(sleepMilisecond);
-                                               remainWaitTime -= sleepMilisecond;
+                                               Thread.Sleep(sleepMillisecond);
+                                               remainWaitTime -= sleepMillisecond;
                                                if (IsStopped)
                                                    return;
                                            }

@@ -127,14 +127,14 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// Filters against the version this process parsed, so records written here drop fields
         /// that a newer stored history marks as obsolete.
         /// </summary>
-        public void FilterMetadataWhenWrite(IObjectMetadata metadatda)
+        public void FilterMetadataWhenWrite(IObjectMetadata metadata)
         {
-            FilterMetadata(metadatda, currentVersion, null);
+            FilterMetadata(metadata, currentVersion, null);
         }
 
-        public void FilterMetadataWhenRead(IObjectMetadata metadatda, int version)
+        public void FilterMetadataWhenRead(IObjectMetadata metadata, int version)
         {
-            FilterMetadata(metadatda, version, null);
+            FilterMetadata(metadata, version, null);
         }
 
         #endregion
@@ -145,7 +145,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// Returns the same instance only if at least one key was removed, otherwise null. When
         /// removeBinaryKeys is given, it collects the removed keys whose value is a byte array.
         /// </summary>
-        private IObjectMetadata FilterMetadata(IObjectMetadata metadatda, int version, HashSet<IPropertyKey> removeBinaryKeys)
+        private IObjectMetadata FilterMetadata(IObjectMetadata metadata, int version, HashSet<IPropertyKey> removeBinaryKeys)
         {
             IObjectMetadata result = null;
             // A record stamped with a version newer than any known version cannot be filtered and
@@ -156,23 +156,23 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             if (version != highestVersion)
             {
-                if (fixedContent.Any() && metadatda.GeneralMetadata.HasProperty(keyFileType))
+                if (fixedContent.Any() && metadata.GeneralMetadata.HasProperty(keyFileType))
                 {
-                    string fileType = metadatda.GeneralMetadata.GetString(keyFileType);
+                    string fileType = metadata.GeneralMetadata.GetString(keyFileType);
                     HashSet<IPropertyKey> fixedList = null;
                     if (fixedContent.TryGetValue(fileType, out fixedList))
                     {
                         foreach (IPropertyKey key in fixedList)
                         {
-                            if (RemoveKey(metadatda.GeneralMetadata, key, removeBinaryKeys) && result == null)
+                            if (RemoveKey(metadata.GeneralMetadata, key, removeBinaryKeys) && result == null)
                             {
-                                result = metadatda;
+                                result = metadata;
                             }
-                            for (int i = 0; i < metadatda.StreamCount; i++)
+                            for (int i = 0; i < metadata.StreamCount; i++)
                             {
-                                if (RemoveKey(metadatda.GetStreamMetadata(i), key, removeBinaryKeys) && result == null)
+                                if (RemoveKey(metadata.GetStreamMetadata(i), key, removeBinaryKeys) && result == null)
                                 {
-                                    result = metadatda;
+                                    result = metadata;
                                 }
                             }
                         }
@@ -312,7 +312,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             CheckXML(extractorVersionHistory);
             XmlTextReader reader = new XmlTextReader(extractorVersionHistory);
             reader.XmlResolver = null;
-            if (!ReaderHeader(reader)) // check header
+            if (!ReadHeader(reader)) // check header
             {
                 throw new GlobalMetadataStoreException(errorMessage);
             }
@@ -331,7 +331,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// Skips forward to the first node named ExtractorVersions; false if the end of the
         /// document is reached first.
         /// </summary>
-        private static bool ReaderHeader(XmlTextReader reader)
+        private static bool ReadHeader(XmlTextReader reader)
         {
             do
             {
@@ -565,10 +565,10 @@ namespace Ellemex.Framework.GlobalMetadataStore
             adapter = dbAdapter;
             this.basePath = dbBasePath;
 
-            InitialzeDatabase();
+            InitializeDatabase();
         }
 
-        private void InitialzeDatabase()
+        private void InitializeDatabase()
         {
             try
             {

@@ -518,7 +518,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         public IEnumerable<long> DeleteManyMetadata(IEnumerable<MediaObjectId> ids)
         {
             BeginActionTypes actionType = BeginActionTypes.All;     //use batch to save time
-            var indexs = new List<long>();
+            var indexes = new List<long>();
             if (dataStorageAdapter != null)
             {
                 int count = 0;  //how many operation done at this time
@@ -534,7 +534,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                             transNumber = transactionNumberManager.IncreaseTransactionNumber();
                         }
                         DeleteOneMetadataBasic(connection, id, transNumber);
-                        indexs.Add(transNumber);
+                        indexes.Add(transNumber);
 
                         ++count;
                         if (count == DeleteManyBatchNum)    //every 400 Objects, close connection to save time and get a new connection.
@@ -563,7 +563,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     }
                 }
             }
-            return indexs;
+            return indexes;
         }
 
         /// <summary>
@@ -1061,14 +1061,14 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// </summary>
         public static IPropertyContainer GetStreamMetadataFromOriginalNumber(int number, ObjectMetadata metadata)
         {
-            IPropertyKey pkgmds_inner_orinignalstreamnumber = PropertyKeyFactory.Create(PredefinedPropertyKey.GmdsInnerOriginalStreamNumber);
+            IPropertyKey originalStreamNumberKey = PropertyKeyFactory.Create(PredefinedPropertyKey.GmdsInnerOriginalStreamNumber);
 
             IPropertyContainer result = null;
             for (int i = 0; i < metadata.StreamCount; i++)
             {
                 IPropertyContainer c = metadata.GetStreamMetadata(i);
-                if (c.HasProperty(pkgmds_inner_orinignalstreamnumber)
-                    && c.GetInt32(pkgmds_inner_orinignalstreamnumber) == number)
+                if (c.HasProperty(originalStreamNumberKey)
+                    && c.GetInt32(originalStreamNumberKey) == number)
                 {
                     result = c;
                 }
@@ -1143,7 +1143,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// Deletes side files of binary properties whose source is not Extraction. Thumbnails are
         /// excluded.
         /// </summary>
-        private void RemoveUnvalidKeys(ObjectMetadata metadata, Dictionary<IPropertyKey, PropertySource> sourceTypes,
+        private void RemoveInvalidKeys(ObjectMetadata metadata, Dictionary<IPropertyKey, PropertySource> sourceTypes,
                                        MediaObjectId id, long pkObject)
         {
             List<IPropertyKey> binaryPropertyList = null;
@@ -1262,16 +1262,16 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     }
 
                     List<IPropertyContainer> streamMetadataSet = new List<IPropertyContainer>();
-                    IPropertyKey pk_orinignalstreamnumber = PropertyKeyFactory.Create(PredefinedPropertyKey.GmdsInnerOriginalStreamNumber);
+                    IPropertyKey originalStreamNumberKey = PropertyKeyFactory.Create(PredefinedPropertyKey.GmdsInnerOriginalStreamNumber);
 
                     // A stored stream is kept when no incoming stream has the same original stream
                     // number. Stored streams without that number are dropped.
                     for (int i = 0; i < oldmetadata.StreamCount; i++)
                     {
                         IPropertyContainer container = oldmetadata.GetStreamMetadata(i);
-                        if (container.HasProperty(pk_orinignalstreamnumber))
+                        if (container.HasProperty(originalStreamNumberKey))
                         {
-                            if (GetStreamMetadataFromOriginalNumber(container.GetInt32(pk_orinignalstreamnumber), resultMetadata) == null)
+                            if (GetStreamMetadataFromOriginalNumber(container.GetInt32(originalStreamNumberKey), resultMetadata) == null)
                             {
                                 streamMetadataSet.Add(container);
                             }
@@ -1290,9 +1290,9 @@ namespace Ellemex.Framework.GlobalMetadataStore
                         {
                             streamMetadataSet.Add(mergedContainer);
                         }
-                        else if (mergedContainer.HasProperty(pk_orinignalstreamnumber))
+                        else if (mergedContainer.HasProperty(originalStreamNumberKey))
                         {
-                            IPropertyContainer orgContainer = GetStreamMetadataFromOriginalNumber(mergedContainer.GetInt32(pk_orinignalstreamnumber), oldmetadata);
+                            IPropertyContainer orgContainer = GetStreamMetadataFromOriginalNumber(mergedContainer.GetInt32(originalStreamNumberKey), oldmetadata);
                             if (orgContainer != null)
                             {
                                 streamMetadataSet.Add(mergedContainer.Union(orgContainer));
@@ -1319,7 +1319,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     // Times differ and this is not a storing request. Side files of binary
                     // properties that are neither extraction-sourced nor thumbnails are deleted
                     // from disk first.
-                    RemoveUnvalidKeys(oldmetadata, sourceTypes, id, dbMd.PKMediaObject.Value);
+                    RemoveInvalidKeys(oldmetadata, sourceTypes, id, dbMd.PKMediaObject.Value);
                     
                     //recover from stored database
                     if (dbMd.SourceTypes != null)
@@ -1363,7 +1363,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             // Each column comes from the incoming metadata only when its ChangedEntries flag is
             // set, otherwise from the stored row. With no stored row, an unflagged column stays
             // unset.
-            if ((metadata.ChangedEntyries & ObjectMetadata.ChangedEntries.Size) != 0)
+            if ((metadata.ChangedFlags & ObjectMetadata.ChangedEntries.Size) != 0)
             {
                 dbMetadata.Size = metadata.Size;
             }
@@ -1372,7 +1372,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 dbMetadata.Size = oldDbMetadata.Size;
             }
 
-            if ((metadata.ChangedEntyries & ObjectMetadata.ChangedEntries.FileModificationTime) != 0)
+            if ((metadata.ChangedFlags & ObjectMetadata.ChangedEntries.FileModificationTime) != 0)
             {
                 dbMetadata.FileModificationTime = metadata.FileModificationTime;
             }
@@ -1381,7 +1381,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 dbMetadata.FileModificationTime = oldDbMetadata.FileModificationTime;
             }
 
-            if ((metadata.ChangedEntyries & ObjectMetadata.ChangedEntries.IsPoisioned) != 0)
+            if ((metadata.ChangedFlags & ObjectMetadata.ChangedEntries.IsPoisioned) != 0)
             {
                 dbMetadata.IsPoisoned = metadata.IsPoisoned;
             }
@@ -1390,7 +1390,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 dbMetadata.IsPoisoned = oldDbMetadata.IsPoisoned;
             }
 
-            if ((metadata.ChangedEntyries & ObjectMetadata.ChangedEntries.IsLimitedByLicense) != 0)
+            if ((metadata.ChangedFlags & ObjectMetadata.ChangedEntries.IsLimitedByLicense) != 0)
             {
                 dbMetadata.IsLimitedByLicense = metadata.IsLimitedByLicense;
             }
@@ -1401,7 +1401,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             // Extracted fields only accumulate: the incoming set is unioned with the stored one,
             // so this path never drops a key from the list.
-            if ((metadata.ChangedEntyries & ObjectMetadata.ChangedEntries.ExtractedFields) != 0)
+            if ((metadata.ChangedFlags & ObjectMetadata.ChangedEntries.ExtractedFields) != 0)
             {
                 HashSet<IPropertyKey> extractedKeys = new HashSet<IPropertyKey>(metadata.ExtractedFields);
                 if (oldDbMetadata != null && oldDbMetadata.ExtractedFields != null)
@@ -1418,7 +1418,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             // Incoming source types override the stored map per key and keep stored entries for
             // other keys. metadataInDb is updated in place.
-            if ((metadata.ChangedEntyries & ObjectMetadata.ChangedEntries.SourceType) != 0)
+            if ((metadata.ChangedFlags & ObjectMetadata.ChangedEntries.SourceType) != 0)
             {
                 if (metadataInDb != null)
                 {
@@ -1556,7 +1556,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// temporary id (left + "Temp"), so no two rows carry the same id at any step. Only the
         /// last step stamps the change index.
         /// </summary>
-        private long ExhangeChangeObjectId(IDataStorageConnector connector, MediaObjectId left, MediaObjectId right, int transNumber)
+        private long ExchangeChangeObjectId(IDataStorageConnector connector, MediaObjectId left, MediaObjectId right, int transNumber)
         {
             string sLeft = left.ToString();
             string sRight = right.ToString(); 
@@ -1591,7 +1591,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             // DeleteMetadataSpecificEntries below opens its own connection, not this connector,
             // and takes a further transaction number. A rename that changes the base name
             // therefore advances the change index twice.
-            long pkMediaObject = ExhangeChangeObjectId(connector, objectIdOld, objectIdNew, transactionNumber);
+            long pkMediaObject = ExchangeChangeObjectId(connector, objectIdOld, objectIdNew, transactionNumber);
 
             if (!objectIdOld.BaseName.Equals(objectIdNew.BaseName))
             {

@@ -68,7 +68,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// </summary>
         /// <param name="connector">Current connection</param>
         /// <param name="key">specific record in Configuration with column key.</param>
-        void DeleteConfguration(IDataStorageConnector connector, string key);
+        void DeleteConfiguration(IDataStorageConnector connector, string key);
 
         /// <summary>
         /// Delete media objects records in the database.

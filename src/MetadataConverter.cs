@@ -407,13 +407,13 @@ namespace Ellemex.Framework.GlobalMetadataStore
             // This block has no id mark or end mark. It is only a count followed by the entries.
             serializer.Write(fixedContent.Count);
 
-            foreach (KeyValuePair<string, HashSet<IPropertyKey>> VARIABLE in fixedContent)
+            foreach (KeyValuePair<string, HashSet<IPropertyKey>> extractorEntry in fixedContent)
             {
-                serializer.Write(VARIABLE.Key);     // name of extractor
+                serializer.Write(extractorEntry.Key);     // name of extractor
 
-                serializer.Write(VARIABLE.Value.Count);     // number of extracted keys
+                serializer.Write(extractorEntry.Value.Count);     // number of extracted keys
 
-                foreach (IPropertyKey pk in VARIABLE.Value)
+                foreach (IPropertyKey pk in extractorEntry.Value)
                 {
                     if (pk.Key != PredefinedPropertyKey.NonPredefined)
                     {

@@ -18,7 +18,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
     {
         #region member fields
         /// <summary>
-        /// Bits for ChangedEntyries, marking what changed since DataReady last cleared the flags.
+        /// Bits for ChangedFlags, marking what changed since DataReady last cleared the flags.
         /// Bit 0x01 is unused, and All (0x7E) is exactly the six defined bits.
         /// </summary>
         [Flags]
@@ -37,7 +37,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// The setters and mutators below set these bits. IsDeleted, LastChangeIndex and edits to
         /// the general or stream containers set no bit.
         /// </summary>
-        internal ChangedEntries ChangedEntyries { get; set; }
+        internal ChangedEntries ChangedFlags { get; set; }
 
         internal long PKMediaObject { get; set; }
 
@@ -78,7 +78,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
         public ObjectMetadata()
         {
-            ChangedEntyries = ChangedEntries.None;
+            ChangedFlags = ChangedEntries.None;
         }
 
         /// <summary>
@@ -90,11 +90,11 @@ namespace Ellemex.Framework.GlobalMetadataStore
         {
             if (true == setChangedFlags)
             {
-                ChangedEntyries |= (ChangedEntries.ExtractedFields | ChangedEntries.IsPoisioned | ChangedEntries.IsLimitedByLicense | ChangedEntries.SourceType);
+                ChangedFlags |= (ChangedEntries.ExtractedFields | ChangedEntries.IsPoisioned | ChangedEntries.IsLimitedByLicense | ChangedEntries.SourceType);
             }
             else
             {
-                ChangedEntyries = ChangedEntries.None;
+                ChangedFlags = ChangedEntries.None;
             }
             this.FileModificationTime = fileModificationTime;
             this.LastChangeIndex = lastChangeIndex;
@@ -179,7 +179,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     // This is assigned after everything above, so the clone's flags equal the
                     // source's exactly and replace the FileModificationTime flag the constructor
                     // set.
-                    clone.ChangedEntyries = this.ChangedEntyries;
+                    clone.ChangedFlags = this.ChangedFlags;
                     clone.PKMediaObject = this.PKMediaObject;
                 }
             }
@@ -393,7 +393,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             lock (this.lockSetData)
             {
                 this.extractedFields.Add(key);
-                this.ChangedEntyries |= ChangedEntries.ExtractedFields;
+                this.ChangedFlags |= ChangedEntries.ExtractedFields;
             }
         }
 
@@ -424,7 +424,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 {
                     this.extractedFields.Add(key);
                 }
-                this.ChangedEntyries |= ChangedEntries.ExtractedFields;
+                this.ChangedFlags |= ChangedEntries.ExtractedFields;
             }
         }
 
@@ -433,7 +433,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             lock (this.lockSetData)
             {
                 this.extractedFields.Clear();
-                this.ChangedEntyries |= ChangedEntries.ExtractedFields;
+                this.ChangedFlags |= ChangedEntries.ExtractedFields;
             }
         }
 
@@ -446,7 +446,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 if (this.extractedFields.Contains(key))
                 {
                     this.extractedFields.Remove(key);
-                    this.ChangedEntyries |= ChangedEntries.ExtractedFields;
+                    this.ChangedFlags |= ChangedEntries.ExtractedFields;
                     oneErased = true;
                 }
             }
@@ -469,7 +469,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             lock (lockSetData)
             {
                 this.sourceTypes[key] = sourceType;
-                this.ChangedEntyries |= ChangedEntries.SourceType;
+                this.ChangedFlags |= ChangedEntries.SourceType;
             }
         }
 
@@ -488,7 +488,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 lock (this.lockSetData)
                 {
                     this.isPoisoned = value;
-                    this.ChangedEntyries |= ChangedEntries.IsPoisioned;
+                    this.ChangedFlags |= ChangedEntries.IsPoisioned;
                 }
             }
         }
@@ -504,7 +504,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 lock (this.lockSetData)
                 {
                     this.isLimitedByLicense = value;
-                    this.ChangedEntyries |= ChangedEntries.IsLimitedByLicense;
+                    this.ChangedFlags |= ChangedEntries.IsLimitedByLicense;
                 }
             }
         }
@@ -518,7 +518,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             set
             {
                 this.fileModificationTime = value;
-                this.ChangedEntyries |= ChangedEntries.FileModificationTime;
+                this.ChangedFlags |= ChangedEntries.FileModificationTime;
             }
         }
 
@@ -534,7 +534,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             set
             {
                 this.size = value;
-                this.ChangedEntyries |= ChangedEntries.Size;
+                this.ChangedFlags |= ChangedEntries.Size;
             }
         }
 
@@ -738,7 +738,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// </summary>
         internal void DataReady()
         {
-            ChangedEntyries = ChangedEntries.None;
+            ChangedFlags = ChangedEntries.None;
         }
 
         /// <summary>

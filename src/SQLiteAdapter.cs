@@ -218,35 +218,35 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
                         if (md.Metadata != null)
                         {
-                            var readAheadParam = cmd.CreateParameter();
-                            readAheadParam.ParameterName = "Metadata";
-                            readAheadParam.DbType = System.Data.DbType.Binary;
-                            readAheadParam.Value = md.Metadata;
-                            cmd.Parameters.Add(readAheadParam);
+                            var binaryParam = cmd.CreateParameter();
+                            binaryParam.ParameterName = "Metadata";
+                            binaryParam.DbType = System.Data.DbType.Binary;
+                            binaryParam.Value = md.Metadata;
+                            cmd.Parameters.Add(binaryParam);
                         }
                         if (md.ExtractedFields != null)
                         {
-                            var readAheadParam = cmd.CreateParameter();
-                            readAheadParam.ParameterName = "ExtractedFields";
-                            readAheadParam.DbType = System.Data.DbType.Binary;
-                            readAheadParam.Value = md.ExtractedFields;
-                            cmd.Parameters.Add(readAheadParam);
+                            var binaryParam = cmd.CreateParameter();
+                            binaryParam.ParameterName = "ExtractedFields";
+                            binaryParam.DbType = System.Data.DbType.Binary;
+                            binaryParam.Value = md.ExtractedFields;
+                            cmd.Parameters.Add(binaryParam);
                         }
                         if (md.DeletedFields != null)
                         {
-                            var readAheadParam = cmd.CreateParameter();
-                            readAheadParam.ParameterName = "DeletedFields";
-                            readAheadParam.DbType = System.Data.DbType.Binary;
-                            readAheadParam.Value = md.DeletedFields;
-                            cmd.Parameters.Add(readAheadParam);
+                            var binaryParam = cmd.CreateParameter();
+                            binaryParam.ParameterName = "DeletedFields";
+                            binaryParam.DbType = System.Data.DbType.Binary;
+                            binaryParam.Value = md.DeletedFields;
+                            cmd.Parameters.Add(binaryParam);
                         }
                         if (md.SourceTypes != null)
                         {
-                            var readAheadParam = cmd.CreateParameter();
-                            readAheadParam.ParameterName = "SourceTypes";
-                            readAheadParam.DbType = System.Data.DbType.Binary;
-                            readAheadParam.Value = md.SourceTypes;
-                            cmd.Parameters.Add(readAheadParam);
+                            var binaryParam = cmd.CreateParameter();
+                            binaryParam.ParameterName = "SourceTypes";
+                            binaryParam.DbType = System.Data.DbType.Binary;
+                            binaryParam.Value = md.SourceTypes;
+                            cmd.Parameters.Add(binaryParam);
                         }
 
                         cmd.ExecuteNonQuery();
@@ -311,11 +311,11 @@ namespace Ellemex.Framework.GlobalMetadataStore
                     }
 
                     cmd.CommandText = sqlStr;
-                    var readAheadParam = cmd.CreateParameter();
-                    readAheadParam.ParameterName = "FixedContent";
-                    readAheadParam.DbType = System.Data.DbType.Binary;
-                    readAheadParam.Value = versionInfo.FixedContent;
-                    cmd.Parameters.Add(readAheadParam);
+                    var binaryParam = cmd.CreateParameter();
+                    binaryParam.ParameterName = "FixedContent";
+                    binaryParam.DbType = System.Data.DbType.Binary;
+                    binaryParam.Value = versionInfo.FixedContent;
+                    cmd.Parameters.Add(binaryParam);
 
                     cmd.ExecuteNonQuery();
 
@@ -400,7 +400,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             return ids;
         }
 
-        public void DeleteConfguration(IDataStorageConnector connector, string key)
+        public void DeleteConfiguration(IDataStorageConnector connector, string key)
         {
             try
             {
@@ -415,7 +415,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
             catch (DbException dbEx)
             {
-                HandleDatabaseException("DeleteConfguration Failed", dbEx);
+                HandleDatabaseException("DeleteConfiguration Failed", dbEx);
             }
         }
 

@@ -41,7 +41,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                             FileShare.ReadWrite);
                         // When smm server starts initially, app version update may already increase the transaction number in database,
                         // sync its value to the file.
-                        TransactionNumberInFile = GetTransactionNumerInDb(connector);
+                        TransactionNumberInFile = GetTransactionNumberInDb(connector);
                     }
                     else
                     {
@@ -105,7 +105,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             }
         }
 
-        private int GetTransactionNumerInDb(IDataStorageConnector conn)
+        private int GetTransactionNumberInDb(IDataStorageConnector conn)
         {
             DBConfiguration value = this.dbAdapter.GetConfiguration(conn, configurationName);
             if (value != null && !string.IsNullOrEmpty(value.Value))
@@ -115,7 +115,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             return 0;
         }
 
-        private void SetTransactionNumerInDb(IDataStorageConnector conn, int value)
+        private void SetTransactionNumberInDb(IDataStorageConnector conn, int value)
         {
             int currentValue = 0;
             DBConfiguration config = this.dbAdapter.GetConfiguration(conn, configurationName);
@@ -150,7 +150,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 {
                     using (var dbConn = dbAdapter.BeginActions(BeginActionTypes.None))
                     {
-                        SetTransactionNumerInDb(dbConn, TransactionNumberInFile);
+                        SetTransactionNumberInDb(dbConn, TransactionNumberInFile);
                     }
                     this.dbAdapter = null;
                 }
