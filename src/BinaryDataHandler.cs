@@ -435,7 +435,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 {
                     // Assigning the property writes the time to the file. An IOException leaves
                     // that file unchanged and the loop goes on.
-                    var fileInfo = new FileInfo(file) {LastWriteTimeUtc = fileModificationTime};
+                    new FileInfo(file).LastWriteTimeUtc = fileModificationTime;
                 }
                 catch (IOException)
                 {

@@ -155,7 +155,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         private T GetValue<T>(string field)
         {
             var value = default(T);
-            var v = (object)null;
+            object v;
             if (availableValues.TryGetValue(field, out v))
                 value = (T)v;
             return value;
@@ -238,7 +238,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// </summary>
         public static string ConvertToString(string field, object value)
         {
-            var func = (Func<object, string>)null;
+            Func<object, string> func;
             if (propertyConvertFroms.TryGetValue(field, out func))
             {
                 if (func != null)
@@ -255,7 +255,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         /// </summary>
         public static object ConvertToValue(string field, object value)
         {
-            var func = (Func<object, object>)null;
+            Func<object, object> func;
             if (propertyConvertTos.TryGetValue(field, out func))
             {
                 if (func != null)

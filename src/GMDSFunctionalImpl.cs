@@ -958,8 +958,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             ObjectMetadata resultMetadata = null;
             string strId = id.ToString();
-            DBMetadata dbMetadata = null;
-            dbMetadata = DBMetadata.Create4GetAllMetadata();
+            DBMetadata dbMetadata = DBMetadata.Create4GetAllMetadata();
             if (dataStorageAdapter.GetMetadata(connector, strId, dbMetadata))
             {
                 if (dbMetadata.IsDeleted == false)

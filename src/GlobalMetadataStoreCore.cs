@@ -123,7 +123,7 @@ namespace Ellemex.Framework.GlobalMetadataStore {
             // ExtractedFields is passed only when metadata is the concrete ObjectMetadata,
             // otherwise null. metadata.ExtractionInfo must be set, because its
             // FileModificationTime is read without a check.
-            return GMDSFunctionalImpl.DeleteMetadataSpecificEntries(objectId, GetKeysFromObjectMetadata(metadata), (metadata as ObjectMetadata) == null ? null : (metadata as ObjectMetadata).ExtractedFields, metadata.ExtractionInfo.FileModificationTime);
+            return GMDSFunctionalImpl.DeleteMetadataSpecificEntries(objectId, GetKeysFromObjectMetadata(metadata), (metadata as ObjectMetadata)?.ExtractedFields, metadata.ExtractionInfo.FileModificationTime);
         }
 
         public long Delete(MediaObjectId objectId) {
@@ -394,8 +394,6 @@ namespace Ellemex.Framework.GlobalMetadataStore {
         /// </summary>
         static string GetDefaultDatabasePath()
         {
-            var baseDirectory = DefaultSettings.BaseDirectoryForSharedData;
-
             return Path.Combine(DefaultSettings.BaseDirectoryForSharedData, "smm_gmds.db");
         }
 

@@ -273,7 +273,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
         {
             get
             {
-                return this as IMediaObjectDatabaseInfo;
+                return this;
             }
         }
 

@@ -66,7 +66,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 using (DbCommand cmd = connector.Connection.CreateCommand())
                 {
                     
-                    String cmdString = FormSQLiteMetadataQueryCommand(id.ToString(), metadata);
+                    String cmdString = FormSQLiteMetadataQueryCommand(id, metadata);
                     if (string.IsNullOrEmpty(cmdString))
                     {
                         return false;
@@ -193,7 +193,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 using (DbCommand cmd = con.CreateCommand())
                 {
                     // Try to get the media object first, in order to find whether the media objects is already stored.
-                    bool fromUpdate = IsMediaObjectExisted(con, id.ToString());
+                    bool fromUpdate = IsMediaObjectExisted(con, id);
 
                     // The id must equal to ObjectId in medadata regardless the two information are stored on different database or DataStorage Adapter.
                     if (md.ObjectId == null || id.Equals(md.ObjectId) || fromUpdate)
@@ -334,7 +334,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             {
                 using (DbCommand cmd = connector.Connection.CreateCommand())
                 {
-                    String cmdString = FormSQLiteMetadataDeleteCommand(id.ToString(), md.LastChangeIndex.Value);
+                    String cmdString = FormSQLiteMetadataDeleteCommand(id, md.LastChangeIndex.Value);
 
                     cmd.CommandText = cmdString;
                     cmd.ExecuteNonQuery();

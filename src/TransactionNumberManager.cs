@@ -87,20 +87,19 @@ namespace Ellemex.Framework.GlobalMetadataStore
         {
             get
             {
-                int IntSize = 4;
-                byte[] value = new byte[IntSize];
+                byte[] value = new byte[sizeof(int)];
 
                 this.tranNumberFile.Seek(0, SeekOrigin.Begin);
-                tranNumberFile.Read(value, 0, IntSize);
+                tranNumberFile.Read(value, 0, sizeof(int));
 
                 return BitConverter.ToInt32(value, 0);
             }
             set
             {
-                byte[] value1 = BitConverter.GetBytes(value);
+                byte[] bytes = BitConverter.GetBytes(value);
 
                 this.tranNumberFile.Seek(0, SeekOrigin.Begin);
-                this.tranNumberFile.Write(value1, 0, 4);
+                this.tranNumberFile.Write(bytes, 0, sizeof(int));
                 this.tranNumberFile.Flush();
             }
         }
