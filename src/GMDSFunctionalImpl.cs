@@ -75,7 +75,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
                 BinaryDataHandler.CreateDbExtensionPath(databaseFolder);
 
-                binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar;
+                binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + BinaryDataHandler.BaseFolderName;
 
                 // The version handler, transaction number manager and cleaner are each given the
                 // adapter, so it is created first. The manager is then handed back to the adapter.
@@ -741,7 +741,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
                 ObjectMetadata originalMetadata = GetOneMetadataBasic(connection, mediaObjectId, fileModificationDate, new IPropertyKey[] {propertyKey});
                 ObjectMetadata newMetadata = new ObjectMetadata();
 
-                string path = Path.Combine(Path.Combine(databaseFolder + Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar, GetFolderPathFromObjectId(mediaObjectId)),
+                string path = Path.Combine(Path.Combine(BinaryDataHandler.GetDbExtensionPath(databaseFolder), GetFolderPathFromObjectId(mediaObjectId)),
                                            GetNameFromObjectIdAndKey(mediaObjectId, propertyKey, string.Empty));
                 byte[] bytesPath = null;
                 long pkObject = 0;
@@ -1859,7 +1859,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
             BinaryDataHandler.CreateDbExtensionPath(databaseFolder);
 
-            binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + Path.DirectorySeparatorChar + "gmds_dbext" + Path.DirectorySeparatorChar; 
+            binaryHandlerBaseFolder = Path.DirectorySeparatorChar.ToString() + databaseFolderWithoutRoot + BinaryDataHandler.BaseFolderName; 
 
             extractorVersionHandler = new ExtractorVersionHandler(extractorVersionStream,
                                                                   dataStorageAdapter, databaseFolder);

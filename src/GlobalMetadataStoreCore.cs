@@ -81,9 +81,9 @@ namespace Ellemex.Framework.GlobalMetadataStore {
 
         public long LastChangeIndex {
             get {
-                // -1 marks a disposed store, in the same way that -1 is returned by Store, Delete
-                // and ApplyChange.
-                if (GMDSFunctionalImpl == null) return -1;
+                // InvalidChangeIndex (-1) marks a disposed store, as Store, Delete and
+                // ApplyChange return it.
+                if (GMDSFunctionalImpl == null) return GMDSFunctionalImpl.InvalidChangeIndex;
                 return GMDSFunctionalImpl.LastChangeIndex;
             }
         }
@@ -106,7 +106,7 @@ namespace Ellemex.Framework.GlobalMetadataStore {
 
         public long Store(MediaObjectId objectId, IObjectMetadata metadata) {
             if (objectId == null || metadata == null) throw new ArgumentException("objectId or metadata is not set");
-            if (GMDSFunctionalImpl == null) return -1;
+            if (GMDSFunctionalImpl == null) return GMDSFunctionalImpl.InvalidChangeIndex;
             return GMDSFunctionalImpl.StoreOneMetadata(objectId, metadata);
         }
 
@@ -119,7 +119,7 @@ namespace Ellemex.Framework.GlobalMetadataStore {
 
         public long DeleteMetadata(MediaObjectId objectId, IObjectMetadata metadata) {
             if (objectId == null || metadata == null) throw new ArgumentException("objectId or metadata is not set");
-            if (GMDSFunctionalImpl == null) return -1;
+            if (GMDSFunctionalImpl == null) return GMDSFunctionalImpl.InvalidChangeIndex;
             // ExtractedFields is passed only when metadata is the concrete ObjectMetadata,
             // otherwise null. metadata.ExtractionInfo must be set, because its
             // FileModificationTime is read without a check.
@@ -128,7 +128,7 @@ namespace Ellemex.Framework.GlobalMetadataStore {
 
         public long Delete(MediaObjectId objectId) {
             if (objectId == null) throw new ArgumentException("objectId is not set");
-            if (GMDSFunctionalImpl == null) return -1;
+            if (GMDSFunctionalImpl == null) return GMDSFunctionalImpl.InvalidChangeIndex;
             return GMDSFunctionalImpl.DeleteOneMetadata(objectId);
         }
 
@@ -152,7 +152,7 @@ namespace Ellemex.Framework.GlobalMetadataStore {
 
         public long ApplyChange(MediaObjectId oldObjectId, MediaObjectId newObjectId) {
             if (oldObjectId == null || newObjectId == null) throw new ArgumentException("oldObjectId or newObjectId is not set");
-            if (GMDSFunctionalImpl == null) return -1;
+            if (GMDSFunctionalImpl == null) return GMDSFunctionalImpl.InvalidChangeIndex;
             return GMDSFunctionalImpl.ChangeOneMediaObjectId(oldObjectId, newObjectId);
         }
 

@@ -70,10 +70,10 @@ namespace Ellemex.Framework.GlobalMetadataStore
             object originalStreamIndex = generalMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.OriginalStreamNumber));
             if (originalStreamIndex != null)
             {
-                contentDataKeyPrefix = "OSN" + originalStreamIndex;
+                contentDataKeyPrefix = BinaryDataHandler.OriginalStreamNumber + originalStreamIndex;
             }
 
-            PropertyConverter.WritePropertiesToStream(generalMetadata, serializer, handler, contentDataKeyPrefix, 1024);
+            PropertyConverter.WritePropertiesToStream(generalMetadata, serializer, handler, contentDataKeyPrefix, BinaryDataHandler.binarySizeThreshold);
 
             // Stream metadatas section
             serializer.Write(metadata.StreamCount);
@@ -88,9 +88,9 @@ namespace Ellemex.Framework.GlobalMetadataStore
 
                 // The prefix for a stream is its position in the list, not its own original stream
                 // number. The first stream therefore always gets "OSN0".
-                contentDataKeyPrefix = "OSN" + i.ToString(CultureInfo.InvariantCulture);
+                contentDataKeyPrefix = BinaryDataHandler.OriginalStreamNumber + i.ToString(CultureInfo.InvariantCulture);
 
-                PropertyConverter.WritePropertiesToStream(streamMetadata, serializer, handler, contentDataKeyPrefix, 1024);
+                PropertyConverter.WritePropertiesToStream(streamMetadata, serializer, handler, contentDataKeyPrefix, BinaryDataHandler.binarySizeThreshold);
             }
 
             serializer.Write(endOfMetadataMark);    // endOfMetadataMark "EM"

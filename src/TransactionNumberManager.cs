@@ -111,7 +111,7 @@ namespace Ellemex.Framework.GlobalMetadataStore
             {
                 return Convert.ToInt32(value.Value, 10);
             }
-            return 0;
+            return startTranNumber;
         }
 
         private void SetTransactionNumberInDb(IDataStorageConnector conn, int value)
